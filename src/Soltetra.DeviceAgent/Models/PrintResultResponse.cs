@@ -1,0 +1,8 @@
+namespace Soltetra.DeviceAgent.Models
+{
+    public class PrintResultResponse
+    {
+        public bool Ok { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Soltetra.DeviceAgent.Models
+{
+    public class PrinterInfo
+    {
+        public string Name { get; set; }
+        public bool IsDefault { get; set; }
+    }
+}
