@@ -304,7 +304,7 @@ internal class Program
         app.MapPost("/api/print/test", async (TestPrintRequest request, SecureDeviceStore store, WindowsRawPrinterService printerService) =>
         {
             var config = await store.GetConfigAsync();
-            var width = request?.PaperWidthMm is 58 or 80 ? request.PaperWidthMm!.Value : config.PaperWidthMm;
+            var width = request?.PaperWidthMm is 58 or 80 ? request.PaperWidthMm.Value : config.PaperWidthMm;
             var printer = printerService.ResolvePrinterName(request?.PrinterName, config.DefaultPrinterName);
             var lines = new List<string>
             {
